@@ -1,0 +1,170 @@
+using System;
+using System.IO;
+using System.Text.RegularExpressions;
+
+namespace CollectFrameSpacing
+{
+    class Program
+    {
+        static void Main(string[] args)
+        {
+            IniFile IniFile = new IniFile();
+            var SettingsDir = Path.GetFullPath(Path.Combine(Path.GetPathRoot(Environment.SystemDirectory), @"ProgramData\Full Swing Golf\Sim Settings\fsg_sim_settings.ini"));
+            IniFile.Path = SettingsDir;
+            var TrackingSize = "";
+            var CustomSerial = "";
+            var TrackingSizeText = IniFile.Read("Tracking Size", "FSG Sim Settings");
+            var FrameSpacingText = IniFile.Read("Frame Spacing", "FSG Sim Settings");
+            if (TrackingSizeText.IndexOf("Size") > -1)
+            {
+                // The cut starts two characters after the first "e" anywhere in the text, so it
+                // depends on that "e" being the one in "Size".
+                var size = TrackingSizeText.IndexOf("e");
+                TrackingSizeText = TrackingSizeText.Substring(size + 2);
+            }
+            // A size not listed here leaves CustomSerial empty, so both calibration paths end in
+            // "\.yaml".
+            switch (TrackingSizeText)
+            {
+                case "S2-A":
+                    CustomSerial = "S2_A";
+                    break;
+                case "S4-A":
+                    CustomSerial = "S4_A120950";
+                    break;
+                case "S4-B":
+                    CustomSerial = "S4_B120900";
+                    break;
+                case "S4-E":
+                    CustomSerial = "S4_E115950";
+                    break;
+                case "S4-F":
+                    CustomSerial = "S4_F115900";
+                    break;
+                case "S4-H":
+                    CustomSerial = "S4_H110900";
+                    break;
+                case "S4-I":
+                    CustomSerial = "S4_I110850";
+                    break;
+                case "S4-J":
+                    CustomSerial = "S4_J110800";
+                    break;
+                case "S4-WA":
+                    CustomSerial = "S4_WA160950";
+                    break;
+                case "S4-WB":
+                    CustomSerial = "S4_WB150900";
+                    break;
+                case "S4-WC":
+                    CustomSerial = "S4_WC145850";
+                    break;
+                case "S8-A":
+                    CustomSerial = "S8_A120950";
+                    break;
+                case "S8-B":
+                    CustomSerial = "S8_B120900";
+                    break;
+                case "S8-E":
+                    CustomSerial = "S8_E115950";
+                    break;
+                case "S8-F":
+                    CustomSerial = "S8_F115900";
+                    break;
+                case "S8-H":
+                    CustomSerial = "S8_H110900";
+                    break;
+                case "S8-I":
+                    CustomSerial = "S8_I110850";
+                    break;
+                case "S8-J":
+                    CustomSerial = "S8_J110800";
+                    break;
+                case "S8-WA":
+                    CustomSerial = "S8_WA160950";
+                    break;
+                case "S8-WB":
+                    CustomSerial = "S8_WB150900";
+                    break;
+            }
+            string YAMLDir1 = Path.GetFullPath(Path.Combine(Path.GetPathRoot(Environment.SystemDirectory), @"FSG\Tools\CustomTemp\")) + CustomSerial + @"\" + CustomSerial + @".yaml";
+            string YAMLDir2 = Path.GetFullPath(Path.Combine(Path.GetPathRoot(Environment.SystemDirectory), @"FSG\Tools\Custom\")) + CustomSerial + @"\" + CustomSerial + @".yaml";
+            var count1 = 0;
+            var count2 = 1;
+            var count3 = 1;
+            // A spacing already in the settings file wins over both calibration files, and it is
+            // written back unchanged.
+            if (FrameSpacingText != "")
+            {
+                TrackingSize = FrameSpacingText;
+            }
+            else if (!File.Exists(YAMLDir1))
+            {
+                if (File.Exists(YAMLDir2))
+                {
+                    string[] lines = File.ReadAllLines(YAMLDir2);
+                    foreach (var line in lines)
+                    {
+                        count1++;
+                        if (line.IndexOf("frame_spacing") > -1)
+                        {
+                            count3 = count1;
+                            break;
+                        }
+                    }
+                    // If no line contains "frame_spacing", count3 stays 1 and the first line is
+                    // used. Stripping everything but digits and dots turns "frame_spacing: 48.0"
+                    // into "48.0", because the key itself holds no digits.
+                    TrackingSize = Regex.Replace(lines[count3 - 1], "[^0-9.]", "");
+                }
+                else
+                {
+                    TrackingSize = "48.0";
+                }
+            }
+            else
+            {
+                string[] lines = File.ReadAllLines(YAMLDir1);
+                foreach (var line in lines)
+                {
+                    count1++;
+                    if (line.IndexOf("frame_spacing") > -1)
+                    {
+                        count2 = count1;
+                        break;
+                    }
+                }
+                // Same rule as the Custom branch: with no matching line, count2 stays 1 and the
+                // first line of the file is parsed.
+                TrackingSize = Regex.Replace(lines[count2 - 1], "[^0-9.]", "");
+            }
+            // The settings file is updated before the calibration file is checked, so it gets the
+            // value even when no calibration file exists.
+            IniFile.Write("Frame Spacing", TrackingSize, "FSG Sim Settings");
+            TrackingSize = "frame_spacing: " + TrackingSize;
+            // Only the Custom file is rewritten; the CustomTemp file is never changed.
+            if (!File.Exists(YAMLDir2))
+            {
+                return;
+            }
+            // All lines are read before the StreamWriter opens, because opening it truncates the
+            // file.
+            string[] lines1 = File.ReadAllLines(YAMLDir2);
+            using (StreamWriter writer = new StreamWriter(YAMLDir2))
+            {
+                foreach (var line in lines1)
+                {
+                    if (line.IndexOf("frame_spacing") > -1)
+                    {
+                        // Every matching line is replaced and loses its original indentation.
+                        writer.WriteLine(TrackingSize);
+                    }
+                    else
+                    {
+                        writer.WriteLine(line);
+                    }
+                }
+            }
+        }
+    }
+}
