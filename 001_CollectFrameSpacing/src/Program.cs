@@ -9,7 +9,10 @@ namespace CollectFrameSpacing
         static void Main(string[] args)
         {
             IniFile IniFile = new IniFile();
-            var SettingsDir = Path.GetFullPath(Path.Combine(Path.GetPathRoot(Environment.SystemDirectory), @"ProgramData\Full Swing Golf\Sim Settings\fsg_sim_settings.ini"));
+            // Under Mono on Linux the system directory is empty; the current folder then stands for
+            // the system drive.
+            var SystemDrive = Environment.SystemDirectory == "" ? Environment.CurrentDirectory : Path.GetPathRoot(Environment.SystemDirectory);
+            var SettingsDir = Path.GetFullPath(Path.Combine(SystemDrive, @"ProgramData\Full Swing Golf\Sim Settings\fsg_sim_settings.ini"));
             IniFile.Path = SettingsDir;
             var TrackingSize = "";
             var CustomSerial = "";
@@ -17,10 +20,9 @@ namespace CollectFrameSpacing
             var FrameSpacingText = IniFile.Read("Frame Spacing", "FSG Sim Settings");
             if (TrackingSizeText.IndexOf("Size") > -1)
             {
-                // The cut starts two characters after the first "e" anywhere in the text, so it
-                // depends on that "e" being the one in "Size".
-                var size = TrackingSizeText.IndexOf("e");
-                TrackingSizeText = TrackingSizeText.Substring(size + 2);
+                // The cut starts after "Size" and the character that follows it.
+                var size = TrackingSizeText.IndexOf("Size");
+                TrackingSizeText = TrackingSizeText.Substring(size + 5);
             }
             // A size not listed here leaves CustomSerial empty, so both calibration paths end in
             // "\.yaml".
@@ -87,8 +89,8 @@ namespace CollectFrameSpacing
                     CustomSerial = "S8_WB150900";
                     break;
             }
-            string YAMLDir1 = Path.GetFullPath(Path.Combine(Path.GetPathRoot(Environment.SystemDirectory), @"FSG\Tools\CustomTemp\")) + CustomSerial + @"\" + CustomSerial + @".yaml";
-            string YAMLDir2 = Path.GetFullPath(Path.Combine(Path.GetPathRoot(Environment.SystemDirectory), @"FSG\Tools\Custom\")) + CustomSerial + @"\" + CustomSerial + @".yaml";
+            string YAMLDir1 = Path.GetFullPath(Path.Combine(SystemDrive, @"FSG\Tools\CustomTemp\")) + CustomSerial + @"\" + CustomSerial + @".yaml";
+            string YAMLDir2 = Path.GetFullPath(Path.Combine(SystemDrive, @"FSG\Tools\Custom\")) + CustomSerial + @"\" + CustomSerial + @".yaml";
             var count1 = 0;
             var count2 = 1;
             var count3 = 1;
