@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading;
 using Microsoft.Win32;
 
 namespace Tests
@@ -51,15 +50,8 @@ namespace Tests
         /// </summary>
         public bool Got(string call, bool wait = true)
         {
-            for (var tries = wait ? 50 : 0; ; tries--)
-            {
-                lock (calls)
-                    if (calls.Contains(call))
-                        return true;
-                if (tries == 0)
-                    return false;
-                Thread.Sleep(100);
-            }
+            Func<bool> got = () => { lock (calls) return calls.Contains(call); };
+            return wait ? Tray.Until(got) : got();
         }
 
         public void Dispose()

@@ -60,7 +60,7 @@ namespace DspMonitor
 		public static void Main(string[] args)
 		{
             var options = new Options();
-            if (CommandLine.Parser.Default.ParseArguments(args, options)) 
+            if (CommandLine.Parser.Default.ParseArguments(() => options, args).Tag == ParserResultType.Parsed) 
             { 
 		        // A zero timeout makes this a non-blocking test; a second launch falls through at
 		        // once instead of waiting for the first to exit.
@@ -88,6 +88,7 @@ namespace DspMonitor
 		#endregion
 		
 		public DspMonitor() {
+			InitializeComponent();
 			this._trayMenu = new ContextMenu();
 			this._trayMenu.MenuItems.Add("About DspMonitor...", OnAboutCommand);
 			this._trayMenu.MenuItems.Add("-");
@@ -319,9 +320,8 @@ namespace DspMonitor
 			}
 			else if (task.IsCanceled)
 			{
-				// Reading Result on a canceled task throws, and ContinueWith sees that as an
-				// unobserved fault.
-				System.Diagnostics.Trace.WriteLine(string.Format("Monitor task canceled. {0} failures seen.", task.Result));
+				// A canceled task has no Result, so no count is written.
+				System.Diagnostics.Trace.WriteLine("Monitor task canceled.");
 			}
 			else if (task.IsCompleted) 
 			{

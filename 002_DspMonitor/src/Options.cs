@@ -10,7 +10,7 @@ namespace DspMonitor
         /// instance.
         /// </summary>
         [Option('r', "reboot",
-          DefaultValue = false,
+          Default = false,
           HelpText = "Reboot the DSP right now.")]
         public bool Reboot { get; set; }
     }
