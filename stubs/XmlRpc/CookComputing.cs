@@ -73,10 +73,9 @@ namespace CookComputing.XmlRpc
                     }
                     else
                     {
-                        var remote = method.GetCustomAttribute<XmlRpcMethodAttribute>();
                         // 100 s, the default wait of HttpWebRequest.
-                        var answer = Wire.Call(url, remote == null ? method.Name : remote.Method, call.Args, 100000);
-                        result = method.ReturnType == typeof(void) ? null : Convert.ChangeType(answer, method.ReturnType);
+                        var answer = Wire.Call(url, method.GetCustomAttribute<XmlRpcMethodAttribute>().Method, call.Args, 100000);
+                        result = Convert.ChangeType(answer, method.ReturnType);
                     }
                     return new ReturnMessage(result, null, 0, call.LogicalCallContext, call);
                 }

@@ -34,18 +34,16 @@ namespace Nwc.XmlRpc
         /// Sends the call to url, waiting at most timeout ms (0: no limit), and reports through
         /// Logger what came back, or the fault or failed connection at the error level.
         /// </summary>
-        public object Send(string url, int timeout)
+        public void Send(string url, int timeout)
         {
             try
             {
                 var answer = Wire.Call(url, MethodName, Params, timeout);
                 Logger.WriteEntry(string.Format("{0} answered {1}", MethodName, answer), LogLevel.Information);
-                return answer;
             }
             catch (Exception e)
             {
                 Logger.WriteEntry(string.Format("{0} to {1} failed: {2}", MethodName, url, e.Message), LogLevel.Error);
-                return null;
             }
         }
     }
