@@ -129,6 +129,10 @@ namespace Tests
                 Assert.True(tray.IconColor.G > 128 && tray.IconColor.R < 128);
                 Assert.Equal("http://127.0.0.1:8123", ((CookComputing.XmlRpc.IXmlRpcProxy)tray.Field("_proxy")).Url);
             }
+            // A port stored as a string.
+            Registry.SetValue(@"HKEY_CURRENT_USER\SOFTWARE\EltaZa\FSGLIB\Config", "ControlPort", "8124");
+            using (var tray = new Tray())
+                Assert.Equal("http://127.0.0.1:8124", ((CookComputing.XmlRpc.IXmlRpcProxy)tray.Field("_proxy")).Url);
         }
 
         [Fact]
@@ -276,7 +280,13 @@ namespace Tests
                     Thread.Sleep(1000);
                     Assert.False(dsp.Got(reboot, false));
 
-                    Send(watch, Process.Start("sleep", "2").Id);
+                    // A new id replaces the watch.
+                    process = Process.Start("sleep", "1");
+                    Send(watch, process.Id);
+                    Send(watch, Process.Start("sleep", "4").Id);
+                    process.WaitForExit();
+                    Thread.Sleep(1000);
+                    Assert.False(dsp.Got(reboot, false));
                     Assert.True(dsp.Got(reboot));
                 }
             }

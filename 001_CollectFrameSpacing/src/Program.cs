@@ -92,8 +92,8 @@ namespace CollectFrameSpacing
             string YAMLDir1 = Path.GetFullPath(Path.Combine(SystemDrive, @"FSG\Tools\CustomTemp\")) + CustomSerial + @"\" + CustomSerial + @".yaml";
             string YAMLDir2 = Path.GetFullPath(Path.Combine(SystemDrive, @"FSG\Tools\Custom\")) + CustomSerial + @"\" + CustomSerial + @".yaml";
             var count1 = 0;
-            var count2 = 1;
-            var count3 = 1;
+            var count2 = 0;
+            var count3 = 0;
             // A spacing already in the settings file wins over both calibration files, and it is
             // written back unchanged.
             if (FrameSpacingText != "")
@@ -114,10 +114,10 @@ namespace CollectFrameSpacing
                             break;
                         }
                     }
-                    // If no line contains "frame_spacing", count3 stays 1 and the first line is
-                    // used. Stripping everything but digits and dots turns "frame_spacing: 48.0"
+                    // If no line contains "frame_spacing", count3 stays 0 and 48.0 is taken.
+                    // Stripping everything but digits and dots turns "frame_spacing: 48.0"
                     // into "48.0", because the key itself holds no digits.
-                    TrackingSize = Regex.Replace(lines[count3 - 1], "[^0-9.]", "");
+                    TrackingSize = count3 > 0 ? Regex.Replace(lines[count3 - 1], "[^0-9.]", "") : "48.0";
                 }
                 else
                 {
@@ -136,9 +136,9 @@ namespace CollectFrameSpacing
                         break;
                     }
                 }
-                // Same rule as the Custom branch: with no matching line, count2 stays 1 and the
-                // first line of the file is parsed.
-                TrackingSize = Regex.Replace(lines[count2 - 1], "[^0-9.]", "");
+                // Same rule as the Custom branch: with no matching line, count2 stays 0 and 48.0
+                // is taken.
+                TrackingSize = count2 > 0 ? Regex.Replace(lines[count2 - 1], "[^0-9.]", "") : "48.0";
             }
             // The settings file is updated before the calibration file is checked, so it gets the
             // value even when no calibration file exists.

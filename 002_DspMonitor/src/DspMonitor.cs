@@ -130,6 +130,7 @@ namespace DspMonitor
                 MoveLogFiles(path);
                 ZipLogDirectory(path);
             }
+            form.Dispose();
         }
 
         private void ZipLogDirectory(string path)
@@ -159,9 +160,9 @@ namespace DspMonitor
 
         private string CreateLogFolder()
         {
-            // The default is used only when the value is missing; the path is built from its
+            // The default is used when the value or its key is missing; the path is built from its
             // directory, not from the file it names.
-            var payload = (string)Registry.GetValue(@"HKEY_CURRENT_USER\SOFTWARE\EltaZa\FSGLIB\Config\", "Payload", @"C:\TORBENIA\Tools\Custom\fsgapps.tar.gz");
+            var payload = (string)(Registry.GetValue(@"HKEY_CURRENT_USER\SOFTWARE\EltaZa\FSGLIB\Config\", "Payload", null) ?? @"C:\TORBENIA\Tools\Custom\fsgapps.tar.gz");
             var parts = Path.GetDirectoryName(payload).Split(Path.DirectorySeparatorChar);
             string path = "";
 
@@ -331,15 +332,19 @@ namespace DspMonitor
 
 		private void OnProgressChanged(NotificationState ns) 
 		{
+            var icon = _trayIcon.Icon;
+
             if (ns.failure)
             {
-                // A new Icon is created on every report, once per 30 s poll.
+                // A new Icon is created on every report, once per 30 s poll; the one it replaces
+                // is disposed below.
                 _trayIcon.Icon = new Icon(Resources.nomask_red, 40, 40);
             }
             else
             {
                 _trayIcon.Icon = new Icon(Resources.nomask_green, 40, 40);
             }
+            icon.Dispose();
 
             // A report with no caption only sets the icon, so healthy polls show no balloon.
             if (!string.IsNullOrEmpty(ns.caption))
@@ -374,6 +379,7 @@ namespace DspMonitor
 			var form = new AboutBox();
 
 			form.ShowDialog();
+			form.Dispose();
 		}
 
 		private void OnExit(object sender, EventArgs e)
@@ -424,7 +430,8 @@ namespace DspMonitor
 			{
 				// The registry value represents TORBENIA config but all we care about are these keys.
 				var server = (string)Registry.GetValue(@"HKEY_CURRENT_USER\SOFTWARE\EltaZa\FSGLIB\Config\", "Server", "");
-				var port = (int)Registry.GetValue(@"HKEY_CURRENT_USER\SOFTWARE\EltaZa\FSGLIB\Config\", "ControlPort", 0);
+				// A missing key gives null, taken as port 0; a port stored as a string is converted.
+				var port = Convert.ToInt32(Registry.GetValue(@"HKEY_CURRENT_USER\SOFTWARE\EltaZa\FSGLIB\Config\", "ControlPort", 0));
 				
 				// Route XML-RPC communications to the DSP for subsequent calls.
 				_proxy = XmlRpcProxyGen.Create<ITorbeniaDaemon>();
@@ -462,6 +469,12 @@ namespace DspMonitor
                 if (procId != 0)
                 {
                     Debugger.Log(0, "info", string.Format("Received request to monitor process ID {0}...\n", procId));
+                    if (watchedProcess != null)
+                    {
+                        // The new request replaces the watch of the previous process.
+                        watchedProcess.Exited -= WatchedProcess_HasExited;
+                        watchedProcess.Dispose();
+                    }
                     watchedProcess = Process.GetProcessById(procId);
                     watchedProcess.EnableRaisingEvents = true;
                     // EnableRaisingEvents must be true before Exited fires; the handler runs on a

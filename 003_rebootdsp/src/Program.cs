@@ -13,9 +13,8 @@ namespace rebootdsp {
             // Registry.GetValue returns the default only when the value is missing; if the key
             // itself is absent it returns null, which this cast turns into a null server name.
             string serverName = (string)Registry.GetValue(KeySpec, "Server", "");
-            // The unboxing cast requires the stored value to be a DWORD; a string value would
-            // throw InvalidCastException.
-            int controlPort = (int)Registry.GetValue(@"HKEY_CURRENT_USER\SOFTWARE\EltaZa\FSGLIB\Config\", "ControlPort", 0);
+            // A missing key gives null, taken as port 0; a port stored as a string is converted.
+            int controlPort = Convert.ToInt32(Registry.GetValue(@"HKEY_CURRENT_USER\SOFTWARE\EltaZa\FSGLIB\Config\", "ControlPort", 0));
 
             // Instantiate our logging delegate
             Logger.Delegate = WriteEntry;
