@@ -12,9 +12,9 @@ namespace CollectFrameSpacing
             // Under Mono on Linux the system directory is empty; the current folder then stands for
             // the system drive.
             var SystemDrive = Environment.SystemDirectory == "" ? Environment.CurrentDirectory : Path.GetPathRoot(Environment.SystemDirectory);
-            var SettingsDir = Path.GetFullPath(Path.Combine(SystemDrive, @"ProgramData\Full Swing Golf\Sim Settings\fsg_sim_settings.ini"));
-            IniFile.Path = SettingsDir;
-            var TrackingSize = "";
+            var SettingsPath = Path.GetFullPath(Path.Combine(SystemDrive, @"ProgramData\Full Swing Golf\Sim Settings\fsg_sim_settings.ini"));
+            IniFile.Path = SettingsPath;
+            var FrameSpacing = "";
             var CustomSerial = "";
             var TrackingSizeText = IniFile.Read("Tracking Size", "FSG Sim Settings");
             var FrameSpacingText = IniFile.Read("Frame Spacing", "FSG Sim Settings");
@@ -89,77 +89,78 @@ namespace CollectFrameSpacing
                     CustomSerial = "S8_WB150900";
                     break;
             }
-            string YAMLDir1 = Path.GetFullPath(Path.Combine(SystemDrive, @"FSG\Tools\CustomTemp\")) + CustomSerial + @"\" + CustomSerial + @".yaml";
-            string YAMLDir2 = Path.GetFullPath(Path.Combine(SystemDrive, @"FSG\Tools\Custom\")) + CustomSerial + @"\" + CustomSerial + @".yaml";
-            var count1 = 0;
-            var count2 = 0;
-            var count3 = 0;
+            string CustomTempYAML = Path.GetFullPath(Path.Combine(SystemDrive, @"FSG\Tools\CustomTemp\")) + CustomSerial + @"\" + CustomSerial + @".yaml";
+            string CustomYAML = Path.GetFullPath(Path.Combine(SystemDrive, @"FSG\Tools\Custom\")) + CustomSerial + @"\" + CustomSerial + @".yaml";
+            var lineNumber = 0;
+            var customTempSpacingLine = 0;
+            var customSpacingLine = 0;
             // A spacing already in the settings file wins over both calibration files, and it is
             // written back unchanged.
             if (FrameSpacingText != "")
             {
-                TrackingSize = FrameSpacingText;
+                FrameSpacing = FrameSpacingText;
             }
-            else if (!File.Exists(YAMLDir1))
+            else if (!File.Exists(CustomTempYAML))
             {
-                if (File.Exists(YAMLDir2))
+                if (File.Exists(CustomYAML))
                 {
-                    string[] lines = File.ReadAllLines(YAMLDir2);
+                    string[] lines = File.ReadAllLines(CustomYAML);
                     foreach (var line in lines)
                     {
-                        count1++;
+                        lineNumber++;
                         if (line.IndexOf("frame_spacing") > -1)
                         {
-                            count3 = count1;
+                            customSpacingLine = lineNumber;
                             break;
                         }
                     }
-                    // If no line contains "frame_spacing", count3 stays 0 and 48.0 is taken.
+                    // If no line contains "frame_spacing", customSpacingLine stays 0 and 48.0 is
+                    // taken.
                     // Stripping everything but digits and dots turns "frame_spacing: 48.0"
                     // into "48.0", because the key itself holds no digits.
-                    TrackingSize = count3 > 0 ? Regex.Replace(lines[count3 - 1], "[^0-9.]", "") : "48.0";
+                    FrameSpacing = customSpacingLine > 0 ? Regex.Replace(lines[customSpacingLine - 1], "[^0-9.]", "") : "48.0";
                 }
                 else
                 {
-                    TrackingSize = "48.0";
+                    FrameSpacing = "48.0";
                 }
             }
             else
             {
-                string[] lines = File.ReadAllLines(YAMLDir1);
+                string[] lines = File.ReadAllLines(CustomTempYAML);
                 foreach (var line in lines)
                 {
-                    count1++;
+                    lineNumber++;
                     if (line.IndexOf("frame_spacing") > -1)
                     {
-                        count2 = count1;
+                        customTempSpacingLine = lineNumber;
                         break;
                     }
                 }
-                // Same rule as the Custom branch: with no matching line, count2 stays 0 and 48.0
-                // is taken.
-                TrackingSize = count2 > 0 ? Regex.Replace(lines[count2 - 1], "[^0-9.]", "") : "48.0";
+                // Same rule as the Custom branch: with no matching line, customTempSpacingLine
+                // stays 0 and 48.0 is taken.
+                FrameSpacing = customTempSpacingLine > 0 ? Regex.Replace(lines[customTempSpacingLine - 1], "[^0-9.]", "") : "48.0";
             }
             // The settings file is updated before the calibration file is checked, so it gets the
             // value even when no calibration file exists.
-            IniFile.Write("Frame Spacing", TrackingSize, "FSG Sim Settings");
-            TrackingSize = "frame_spacing: " + TrackingSize;
+            IniFile.Write("Frame Spacing", FrameSpacing, "FSG Sim Settings");
+            FrameSpacing = "frame_spacing: " + FrameSpacing;
             // Only the Custom file is rewritten; the CustomTemp file is never changed.
-            if (!File.Exists(YAMLDir2))
+            if (!File.Exists(CustomYAML))
             {
                 return;
             }
             // All lines are read before the StreamWriter opens, because opening it truncates the
             // file.
-            string[] lines1 = File.ReadAllLines(YAMLDir2);
-            using (StreamWriter writer = new StreamWriter(YAMLDir2))
+            string[] customLines = File.ReadAllLines(CustomYAML);
+            using (StreamWriter writer = new StreamWriter(CustomYAML))
             {
-                foreach (var line in lines1)
+                foreach (var line in customLines)
                 {
                     if (line.IndexOf("frame_spacing") > -1)
                     {
                         // Every matching line is replaced and loses its original indentation.
-                        writer.WriteLine(TrackingSize);
+                        writer.WriteLine(FrameSpacing);
                     }
                     else
                     {
