@@ -94,7 +94,7 @@ namespace Tests
         {
             ui.Invoke(new Action(() =>
             {
-                (Field("_token") as CancellationTokenSource)?.Cancel();
+                (Field("_tokenSource") as CancellationTokenSource)?.Cancel();
                 Form.Dispose();
             }));
         }

@@ -52,7 +52,7 @@ namespace DspMonitor
 		
 		NotifyIcon _trayIcon;
 		ContextMenu _trayMenu;
-		CancellationTokenSource _token;
+		CancellationTokenSource _tokenSource;
 		ITorbeniaDaemon _proxy;
 
 		#region Program Entry Point
@@ -253,10 +253,10 @@ namespace DspMonitor
 		{
 			try
 			{
-				_token = new CancellationTokenSource();
+				_tokenSource = new CancellationTokenSource();
 				// Progress captures the UI SynchronizationContext here, so OnProgressChanged runs
 				// on the UI thread and may touch the tray icon.
-				var task = MonitorDspAsync(_token.Token, new Progress<NotificationState>(OnProgressChanged));
+				var task = MonitorDspAsync(_tokenSource.Token, new Progress<NotificationState>(OnProgressChanged));
 				// The continuation runs on a pool thread, not the UI thread.
 				task.ContinueWith(OnWorkComplete);
 			}
@@ -270,7 +270,7 @@ namespace DspMonitor
 		{
 			try
 			{
-				_token.Cancel();
+				_tokenSource.Cancel();
 			}
 			catch (Exception e)
 			{
